@@ -1,0 +1,7 @@
+namespace NFSU2Launcher.AppLogic;
+
+public enum GameFolderIssue
+{
+    None,
+    MissingExecutable,
+}

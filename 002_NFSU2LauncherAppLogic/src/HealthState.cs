@@ -1,0 +1,9 @@
+namespace NFSU2Launcher.AppLogic;
+
+public enum HealthState
+{
+    NotChecked,
+    Healthy,
+    RepairRequired,
+    Error,
+}

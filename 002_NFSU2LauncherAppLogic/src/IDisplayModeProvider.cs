@@ -1,0 +1,6 @@
+namespace NFSU2Launcher.AppLogic;
+
+public interface IDisplayModeProvider
+{
+    IReadOnlyList<Resolution> GetResolutions();
+}

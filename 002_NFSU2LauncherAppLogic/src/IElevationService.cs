@@ -1,0 +1,8 @@
+namespace NFSU2Launcher.AppLogic;
+
+public interface IElevationService
+{
+    bool IsElevated { get; }
+    bool CanElevate { get; }
+    ElevationResult TryRestartElevated();
+}

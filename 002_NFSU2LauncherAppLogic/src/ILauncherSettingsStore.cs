@@ -1,0 +1,8 @@
+namespace NFSU2Launcher.AppLogic;
+
+public interface ILauncherSettingsStore
+{
+    string? LoadGameDirectory();
+    string? LoadUpdateServerOverride();
+    (bool, string?) TrySaveGameDirectory(string gameDirectory);
+}

@@ -1,0 +1,13 @@
+using NFSU2Launcher.AppLogic;
+using NFSU2Launcher.UpdaterCore;
+using System;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Windows;
+
+namespace NFSU2Launcher.AppLogic;
+
+/// <summary>
+/// Account, ExpiresAt and Message are nullable, so none is guaranteed even when SignedIn is true.
+/// </summary>
+public sealed record AccountState(bool SignedIn, string? Account, DateTimeOffset? ExpiresAt, string? Message);

@@ -1,0 +1,10 @@
+using NFSU2Launcher.AppLogic;
+using NFSU2Launcher.UpdaterCore;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Windows;
+
+namespace NFSU2Launcher.AppLogic;
+
+/// <summary>Launch configuration status.</summary>
+public sealed record ConfigState(ConfigStatus? Status);

@@ -1,0 +1,21 @@
+using NFSU2Launcher.AppLogic;
+using NFSU2Launcher.UpdaterCore;
+using System;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Windows;
+
+namespace NFSU2Launcher.AppLogic;
+
+/// <summary>Server state as reported by the launcher server's metadata.</summary>
+public sealed record ServerState(
+    ServerStatus Status,
+    bool HasMetadata,
+    string? BaseUrl,
+    string? Channel,
+    string? Version,
+    string? GameHost,
+    int BootstrapPort,
+    int ManifestEntryCount,
+    bool OnlineLoginOffered,
+    string? Error);

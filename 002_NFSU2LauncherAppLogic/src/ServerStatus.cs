@@ -1,0 +1,8 @@
+namespace NFSU2Launcher.AppLogic;
+
+public enum ServerStatus
+{
+    Unknown,
+    Online,
+    Offline,
+}

@@ -1,0 +1,8 @@
+namespace NFSU2Launcher.AppLogic.Updates;
+
+public enum ElevationOutcome
+{
+    Started,
+    Cancelled,
+    Failed,
+}

@@ -1,0 +1,6 @@
+namespace NFSU2Launcher.AppLogic.Updates;
+
+public interface IUpdateHealthReporter
+{
+    void Acknowledge();
+}

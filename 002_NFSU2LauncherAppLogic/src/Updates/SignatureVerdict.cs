@@ -1,0 +1,8 @@
+namespace NFSU2Launcher.AppLogic.Updates;
+
+public enum SignatureVerdict
+{
+    Trusted,
+    Invalid,
+    UntrustedSigner,
+}

@@ -1,0 +1,8 @@
+namespace NFSU2Launcher.AppLogic;
+
+public enum WriteAccess
+{
+    Writable,
+    ElevationRequired,
+    Unavailable,
+}

@@ -1,0 +1,28 @@
+using System;
+
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+
+using NFSU2Launcher.UI.ViewModels;
+
+namespace NFSU2Launcher.UI.Views;
+
+public sealed partial class MainWindow : Window
+{
+    /// <summary>
+    /// Runs only when the data context is already a MainViewModel; otherwise the view subscribes to
+    /// nothing and never starts it.
+    /// </summary>
+    private async void ConfigureAsync()
+    {
+        if (DataContext is not MainViewModel viewModel)
+        {
+            return;
+        }
+
+        viewModel.FolderPickerRequested += () => OnChangeFolder(null, new RoutedEventArgs());
+        viewModel.CloseRequested += Close;
+
+        await viewModel.StartAsync();
+    }
+}
