@@ -1,5 +1,3 @@
-using NFSU2Launcher.Backend.Api;
-
 namespace NFSU2Launcher.AppLogic;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using NFSU2Launcher.Core;
 
 namespace NFSU2Launcher.AppLogic;
 
@@ -82,7 +81,7 @@ public sealed class JsonLauncherSettingsStore : ILauncherSettingsStore
         return value.EndsWith('/') ? value : value + '/';
     }
 
-    public (bool Success, string Error) TrySaveGameDirectory(string gameDirectory)
+    public (bool Success, string? Error) TrySaveGameDirectory(string gameDirectory)
     {
         string tempPath = Path.Combine(_settingsDirectory, TempFileName);
         try
@@ -96,7 +95,7 @@ public sealed class JsonLauncherSettingsStore : ILauncherSettingsStore
             // Writing to a temporary file and then moving it over settings.json keeps a failed
             // write from leaving a half-written settings file.
             File.Move(tempPath, SettingsFilePath, overwrite: true);
-            return (true, null!);
+            return (true, null);
         }
         catch (Exception ex)
         {

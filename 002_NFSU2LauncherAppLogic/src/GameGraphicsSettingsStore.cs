@@ -140,10 +140,10 @@ public sealed class GameGraphicsSettingsStore : IGameGraphicsSettingsStore
         if (change.HudFov is { } hudFov)
         {
             // On sets both switches and the automatic HUD constraint; off clears both switches.
-            string value = hudFov == HudFovChoice.Enabled ? "1" : "0";
+            string value = hudFov == HudFovChoice.ModernWidescreen ? "1" : "0";
             document!.Set(Main, "FixHUD", value);
             document!.Set(Main, "FixFOV", value);
-            if (hudFov == HudFovChoice.Enabled)
+            if (hudFov == HudFovChoice.ModernWidescreen)
             {
                 // Turning HUD/FOV off leaves any existing HudAspectRatioConstraint in place.
                 document!.Set(Main, "HudAspectRatioConstraint", "Auto");

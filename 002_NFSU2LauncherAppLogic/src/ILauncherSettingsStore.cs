@@ -4,5 +4,5 @@ public interface ILauncherSettingsStore
 {
     string? LoadGameDirectory();
     string? LoadUpdateServerOverride();
-    (bool, string?) TrySaveGameDirectory(string gameDirectory);
+    (bool Success, string? Error) TrySaveGameDirectory(string gameDirectory);
 }

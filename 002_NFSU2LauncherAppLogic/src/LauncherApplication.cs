@@ -1,5 +1,4 @@
 using System.Text.Json;
-using NFSU2Launcher.Core;
 
 namespace NFSU2Launcher.AppLogic;
 
@@ -29,7 +28,7 @@ public sealed class LauncherApplication : IDisposable
         _state = new LauncherState
         {
             Server = new ServerState(
-                ServerStatus.Unknown, false, UpdateClient.DefaultBaseUrl,
+                ServerStatus.Unknown, false, LauncherConfig.UpdateServerBaseUrl,
                 null, null, null, 0, 0, false, null),
             Integrity = new IntegrityState(HealthState.NotChecked, null),
             Config = new ConfigState(null),
@@ -272,7 +271,7 @@ public sealed class LauncherApplication : IDisposable
         {
             // Only a server-side error maps to ServerUnavailable; every other login failure kind
             // is reported to the user as invalid credentials.
-            SetSignInFailure(result.Failure == LauncherApiClient.LoginFailureKind.ServerError
+            SetSignInFailure(result.Failure == LauncherApiClient.LoginFailureKind.ServiceUnavailable
                 ? SignInFailure.ServerUnavailable
                 : SignInFailure.InvalidCredentials);
             SetStatus(result.Error ?? "Sign-in failed.");
@@ -590,9 +589,9 @@ public sealed class LauncherApplication : IDisposable
         }
 
         ConfigValidationResult config = GameConfigWriter.Validate(gameDirectory, metadata, mode);
-        // Only Missing or Incorrect configs are regenerated; any other non-valid status goes
-        // straight to the Valid check below and blocks the launch.
-        if (config.Status is ConfigStatus.Missing or ConfigStatus.Incorrect)
+        // Only MISSING or OUTDATED configs are regenerated; any other non-OK status goes
+        // straight to the OK check below and blocks the launch.
+        if (config.Status is ConfigStatus.MISSING or ConfigStatus.OUTDATED)
         {
             Log($"Config is CONFIG {config.Status} for {mode}; generating scripts/net_u2.ini...");
             SetStatus("Preparing multiplayer configuration...");
@@ -621,7 +620,7 @@ public sealed class LauncherApplication : IDisposable
         }
 
         SetConfig(config.Status);
-        if (config.Status != ConfigStatus.Valid)
+        if (config.Status != ConfigStatus.OK)
         {
             Log($"Cannot play: CONFIG {config.Status}.");
             SetStatus($"CONFIG {config.Status}.");
@@ -726,7 +725,7 @@ public sealed class LauncherApplication : IDisposable
     /// </summary>
     private UpdateClient CreateUpdateClient()
     {
-        string baseUrl = _deps.Settings.LoadUpdateServerOverride() ?? UpdateClient.DefaultBaseUrl;
+        string baseUrl = _deps.Settings.LoadUpdateServerOverride() ?? LauncherConfig.UpdateServerBaseUrl;
         // The effective base URL is published to the state on every client creation, so a changed
         // override shows up on the next operation.
         Mutate(s => s with { Server = s.Server with { BaseUrl = baseUrl } });

@@ -1,5 +1,4 @@
 using NFSU2Launcher.AppLogic;
-using NFSU2Launcher.UpdaterCore;
 using System;
 using System.Net.Http;
 using System.Runtime.CompilerServices;

@@ -1,5 +1,4 @@
 using NFSU2Launcher.AppLogic;
-using NFSU2Launcher.UpdaterCore;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Windows;
@@ -7,4 +6,8 @@ using System.Windows;
 namespace NFSU2Launcher.AppLogic;
 
 /// <summary>Update progress.</summary>
-public sealed record ProgressState(int Current, int Total);
+public sealed record ProgressState(int Current, int Total)
+{
+    /// <summary>No operation in progress.</summary>
+    public static ProgressState Idle { get; } = new(0, 0);
+}

@@ -101,7 +101,7 @@ public sealed class LauncherUpdateService
 			Set(State with
 			{
 				Phase = meta.Installable ? LauncherUpdatePhase.Available
-					: LauncherUpdatePhase.BlockedUnsigned,
+					: LauncherUpdatePhase.NotInstallable,
 				Latest = meta.Version, Failure = UpdateFailure.None
 			});
 			return true;
@@ -130,7 +130,7 @@ public sealed class LauncherUpdateService
 			if (File.Exists(candidate))
 			{
 				Set(State with { Phase = LauncherUpdatePhase.Verifying });
-				if (_verifier.Verify(candidate, meta.Sha256, meta.Size) == CandidateCheck.Verified)
+				if (_verifier.Verify(candidate, meta.Sha256, meta.Size) == CandidateCheck.Ok)
 				{
 					Set(State with { Phase = LauncherUpdatePhase.Ready });
 					return true;
@@ -166,7 +166,7 @@ public sealed class LauncherUpdateService
 
 			Set(State with { Phase = LauncherUpdatePhase.Verifying });
 			var check = _verifier.Verify(candidate, meta.Sha256, meta.Size);
-			if (check != CandidateCheck.Verified) return Fail(candidate, ToFailure(check));
+			if (check != CandidateCheck.Ok) return Fail(candidate, ToFailure(check));
 
 			Set(State with { Phase = LauncherUpdatePhase.Ready });
 			return true;
@@ -189,7 +189,7 @@ public sealed class LauncherUpdateService
 			}
 			// Re-verify, then hand off.
 			var check = _verifier.Verify(_paths.CandidatePath(meta.ReleaseId), meta.Sha256, meta.Size);
-			if (check != CandidateCheck.Verified)
+			if (check != CandidateCheck.Ok)
 			{
 				TryDelete(_paths.CandidatePath(meta.ReleaseId));
 				Set(State with { Phase = LauncherUpdatePhase.Failed, Failure = ToFailure(check) });
