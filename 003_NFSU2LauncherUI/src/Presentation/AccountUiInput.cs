@@ -5,6 +5,6 @@ namespace NFSU2Launcher.UI.Presentation;
 /// change often (status text, busy flag, input text) and intentionally do not.
 /// </summary>
 public sealed record AccountUiInput(
-    string RememberedAccount,
+    string? RememberedAccount,
     bool ReentryRequired,
     bool UseDifferentAccount);

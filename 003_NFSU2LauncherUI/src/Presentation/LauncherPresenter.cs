@@ -4,15 +4,6 @@ using NFSU2Launcher.AppLogic;
 namespace NFSU2Launcher.UI.Presentation;
 
 /// <summary>
-/// Presentation-only facts the model cannot derive: input-combination state that
-/// lives one layer up. The presenter mutates neither this nor the state.
-/// </summary>
-public readonly record struct AccountUiInput(
-    RememberedAccount? RememberedAccount,
-    bool ReentryRequired,
-    bool UseDifferentAccount);
-
-/// <summary>
 /// Pure mapping from launcher state (plus the lifted account-panel input stage)
 /// to the stable display surface. No presentation framework references: same
 /// state, same <see cref="LauncherPresentation"/>.
@@ -98,15 +89,15 @@ public static class LauncherPresenter
         return s.Operation switch
         {
             OperationKind.None => null,
-            OperationKind.Probe => "Contacting server…",
-            OperationKind.Login => "Signing in…",
-            OperationKind.Check => "Checking game files…",
-            OperationKind.Rescan => status.StartsWith("Rescanning", StringComparison.Ordinal)
+            OperationKind.RefreshingServer => "Contacting server…",
+            OperationKind.SigningIn => "Signing in…",
+            OperationKind.Checking => "Checking game files…",
+            OperationKind.Repairing => status.StartsWith("Rescanning", StringComparison.Ordinal)
                 ? "Verifying…"
                 : status.StartsWith("Checking", StringComparison.Ordinal)
                     ? "Checking game files…"
                     : "Repairing installation…",
-            OperationKind.ConfigureAndLaunch or OperationKind.ConfigureOnly =>
+            OperationKind.Playing or OperationKind.PlayingOnline =>
                 status.StartsWith("Checking", StringComparison.Ordinal)
                     ? "Checking game files…"
                     : status.StartsWith("Game started", StringComparison.Ordinal)
@@ -126,11 +117,11 @@ public static class LauncherPresenter
     private static (HeroKind, string, string?) Headline(LauncherState s)
     {
         // A missing or invalid folder wins over integrity and server state, since neither can be
-        // judged without a folder. Only the NoSpeed issue gets the specific speed2.exe wording;
+        // judged without a folder. Only the MissingExecutable issue gets the specific speed2.exe wording;
         // every other issue gets the generic prompt.
         if (!s.GameDirectoryValid)
             return (HeroKind.Attention, "SELECT GAME FOLDER",
-                s.GameFolderIssue == GameFolderIssue.NoSpeed
+                s.GameFolderIssue == GameFolderIssue.MissingExecutable
                     ? "That folder doesn't contain speed2.exe. Choose your Need for Speed Underground 2 install folder."
                     : "Choose where Need for Speed Underground 2 is installed.");
 
@@ -140,8 +131,8 @@ public static class LauncherPresenter
         return s.Integrity.Health switch
         {
             HealthState.Healthy => (HeroKind.Ready, "GAME READY", null),
-            HealthState.Attention => (HeroKind.Attention, "REPAIR REQUIRED", "Some game files are missing or damaged."),
-            HealthState.Problem => (HeroKind.Problem, "GAME FILES NEED ATTENTION", "Some files could not be verified."),
+            HealthState.RepairRequired => (HeroKind.Attention, "REPAIR REQUIRED", "Some game files are missing or damaged."),
+            HealthState.Error => (HeroKind.Problem, "GAME FILES NEED ATTENTION", "Some files could not be verified."),
             _ => s.Server.Status == ServerStatus.Offline
                 ? (HeroKind.Attention, "CAN'T VERIFY GAME", "The server is unavailable. Check your connection.")
                 : (HeroKind.Neutral, "GAME NOT VERIFIED", "Verify your game files to continue."),
@@ -160,7 +151,7 @@ public static class LauncherPresenter
         if (s.Account.SignedIn)
             return AccountMode.SignedIn;
 
-        if (s.Operation == OperationKind.Login)
+        if (s.Operation == OperationKind.SigningIn)
             return AccountMode.SigningIn;
 
         // All three input flags must agree before the remembered card shows; asking to re-enter or

@@ -38,7 +38,7 @@ public sealed class WindowsElevationService : IElevationService
 
     public ElevationResult TryRestartElevated()
     {
-        if (!CanElevate) return ElevationResult.NotAvailable;
+        if (!CanElevate) return ElevationResult.Unsupported;
         try
         {
             // runas requires UseShellExecute; the started process is not tracked, so its handle is
@@ -51,11 +51,11 @@ public sealed class WindowsElevationService : IElevationService
                 WorkingDirectory = AppContext.BaseDirectory,
             })?.Dispose();
             // Only means the new process was started; the caller decides whether this one exits.
-            return ElevationResult.RestartRequested;
+            return ElevationResult.Started;
         }
         catch (Win32Exception ex) when (ex.NativeErrorCode == ErrorCancelled)
         {
-            return ElevationResult.Declined;
+            return ElevationResult.Cancelled;
         }
         catch { return ElevationResult.Failed; }
     }
@@ -65,5 +65,5 @@ public sealed class UnavailableElevationService : IElevationService
 {
     public bool IsElevated => false;
     public bool CanElevate => false;
-    public ElevationResult TryRestartElevated() => ElevationResult.NotAvailable;
+    public ElevationResult TryRestartElevated() => ElevationResult.Unsupported;
 }

@@ -47,7 +47,7 @@ public sealed partial class GraphicsSettingsViewModel : ViewModelBase
     private bool _adminNeeded;
     private string? _message;
     private GraphicsSnapshot _snapshot = new();
-    private GraphicsLoadStatus _status = GraphicsLoadStatus.Missing;
+    private GraphicsLoadStatus _status = GraphicsLoadStatus.IniMissing;
     private ChoiceOption? _resolution;
     private ChoiceOption? _displayMode;
     private ChoiceOption? _antiAliasing;
@@ -241,8 +241,8 @@ public sealed partial class GraphicsSettingsViewModel : ViewModelBase
             // LoadFailed.
             return this._status switch
             {
-                GraphicsLoadStatus.Missing => "Graphics component missing — verify/repair game files first.",
-                GraphicsLoadStatus.Unreadable or GraphicsLoadStatus.LoadFailed => "Graphics component can't be read — verify/repair game files first.",
+                GraphicsLoadStatus.IniMissing => "Graphics component missing — verify/repair game files first.",
+                GraphicsLoadStatus.IniUnreadable or GraphicsLoadStatus.IniMalformed => "Graphics component can't be read — verify/repair game files first.",
                 _ when this._snapshot.AntiAliasingConflict => "Anti-aliasing settings conflict. Choose an anti-aliasing option and apply.",
                 _ => null,
             };
@@ -276,7 +276,7 @@ public sealed partial class GraphicsSettingsViewModel : ViewModelBase
         if (this._store is null || !this._gameDirectoryValid())
         {
             this._loaded = false;
-            this._status = GraphicsLoadStatus.Missing;
+            this._status = GraphicsLoadStatus.IniMissing;
             this._snapshot = new GraphicsSnapshot();
             this.BuildOptions();
             this.RaiseAll();
@@ -401,17 +401,17 @@ public sealed partial class GraphicsSettingsViewModel : ViewModelBase
             return;
         }
 
-        // Only a NeedsAdministrator failure shows the restart option, and only when elevation is
+        // Only an AccessDenied failure shows the restart option, and only when elevation is
         // possible.
-        this._adminNeeded = result.Error == GraphicsSaveError.NeedsAdministrator;
+        this._adminNeeded = result.Error == GraphicsSaveError.AccessDenied;
         this.ResultMessage = result.Error switch
         {
-            GraphicsSaveError.NeedsAdministrator => "Administrator access is required to update this game installation.",
-            GraphicsSaveError.WindowSectionMissing => "Graphics component missing — verify/repair game files first.",
-            GraphicsSaveError.WindowSectionUnreadable
-                or GraphicsSaveError.WindowSectionLoadFailed => "Graphics component can't be read — verify/repair game files first.",
-            GraphicsSaveError.AntiAliasingUnset => "Choose an anti-aliasing option, then apply.",
-            GraphicsSaveError.UnsupportedValue => "That value isn't supported.",
+            GraphicsSaveError.AccessDenied => "Administrator access is required to update this game installation.",
+            GraphicsSaveError.IniMissing => "Graphics component missing — verify/repair game files first.",
+            GraphicsSaveError.IniUnreadable
+                or GraphicsSaveError.IniMalformed => "Graphics component can't be read — verify/repair game files first.",
+            GraphicsSaveError.ConflictingAntiAliasing => "Choose an anti-aliasing option, then apply.",
+            GraphicsSaveError.InvalidValue => "That value isn't supported.",
             _ => "Couldn't save graphics settings. Nothing was changed.",
         };
         // ShowRestartAsAdmin depends on a plain field, so it must be raised by hand together with

@@ -1,13 +1,3 @@
-using NFSU2Launcher.Application.Catalog;
-using NFSU2Launcher.Application.Configuration;
-using NFSU2Launcher.Application.Diagnostics;
-using NFSU2Launcher.Application.Launch;
-using NFSU2Launcher.Application.Logging;
-using NFSU2Launcher.Application.Models;
-using NFSU2Launcher.Application.Network;
-using NFSU2Launcher.Application.Platform;
-using NFSU2Launcher.Application.Updates;
-using NFSU2Launcher.Application.Versioning;
 using NFSU2Launcher.UI.Presentation;
 using NFSU2Launcher.UI.Services;
 

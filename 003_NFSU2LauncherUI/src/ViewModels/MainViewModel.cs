@@ -199,14 +199,14 @@ namespace NFSU2Launcher.UI.ViewModels
 
         private LauncherUpdatePhase UpdatePhase => _updateState?.Phase ?? LauncherUpdatePhase.Idle;
 
-        private bool IsUpdateBusy => UpdatePhase is LauncherUpdatePhase.Checking or LauncherUpdatePhase.Downloading or LauncherUpdatePhase.Verifying or LauncherUpdatePhase.RestartingToApply;
+        private bool IsUpdateBusy => UpdatePhase is LauncherUpdatePhase.Checking or LauncherUpdatePhase.Downloading or LauncherUpdatePhase.Verifying or LauncherUpdatePhase.Applying;
 
         public string UpdateFooterText => UpdatePhase switch
         {
-            LauncherUpdatePhase.UpdateAvailable => "UPDATE AVAILABLE",
+            LauncherUpdatePhase.Available => "UPDATE AVAILABLE",
             LauncherUpdatePhase.Downloading => "DOWNLOADING…",
             LauncherUpdatePhase.Verifying => "VERIFYING…",
-            LauncherUpdatePhase.ReadyToApply => "UPDATE READY",
+            LauncherUpdatePhase.Ready => "UPDATE READY",
             LauncherUpdatePhase.Failed => "UPDATE FAILED",
             _ => string.Empty
         };
@@ -224,19 +224,19 @@ namespace NFSU2Launcher.UI.ViewModels
             LauncherUpdatePhase.Checking => "Checking for updates…",
             LauncherUpdatePhase.UpToDate => "Your launcher is up to date.",
             LauncherUpdatePhase.CheckFailed => "Couldn't check for updates right now.",
-            LauncherUpdatePhase.ManualUpdateRequired => "A newer launcher exists but automatic installation is not available yet.",
-            LauncherUpdatePhase.UpdateAvailable => "A new launcher version is available.",
+            LauncherUpdatePhase.NotInstallable => "A newer launcher exists but automatic installation is not available yet.",
+            LauncherUpdatePhase.Available => "A new launcher version is available.",
             LauncherUpdatePhase.Downloading => "Downloading the update…",
             LauncherUpdatePhase.Verifying => "Verifying the update…",
-            LauncherUpdatePhase.ReadyToApply => "The update is verified and ready to install.",
-            LauncherUpdatePhase.RestartingToApply => "Restarting to install the update…",
+            LauncherUpdatePhase.Ready => "The update is verified and ready to install.",
+            LauncherUpdatePhase.Applying => "Restarting to install the update…",
             LauncherUpdatePhase.Failed => _updateState?.Failure switch
             {
-                UpdateFailure.HashMismatch or UpdateFailure.SignatureInvalid or
-                UpdateFailure.UnrecognizedAlgorithm or UpdateFailure.UnreviewedPackage =>
+                UpdateFailure.Hash or UpdateFailure.Signature or
+                UpdateFailure.Size or UpdateFailure.UntrustedSigner =>
                     "The downloaded update could not be verified and was discarded.",
-                UpdateFailure.Incompatible => "This launcher can't update itself in this setup.",
-                UpdateFailure.ApplyFailed => "The update could not be started. Your launcher was not changed.",
+                UpdateFailure.Unsupported => "This launcher can't update itself in this setup.",
+                UpdateFailure.Handoff => "The update could not be started. Your launcher was not changed.",
                 _ => "The update could not be downloaded."
             },
             _ => string.Empty
@@ -248,11 +248,11 @@ namespace NFSU2Launcher.UI.ViewModels
         /// lets the user retry.
         /// </summary>
         public bool CanDownloadUpdate => _updates is not null
-            && UpdatePhase is LauncherUpdatePhase.UpdateAvailable or LauncherUpdatePhase.Failed
+            && UpdatePhase is LauncherUpdatePhase.Available or LauncherUpdatePhase.Failed
             && _updates.CanDownloadNow;
         public bool CanApplyUpdate => _updates is not null
             && _updates.CanApply
-            && UpdatePhase == LauncherUpdatePhase.ReadyToApply
+            && UpdatePhase == LauncherUpdatePhase.Ready
             && !_p.IsBusy;
 
         private void OnUpdateChanged(LauncherUpdateState state)
@@ -569,10 +569,10 @@ namespace NFSU2Launcher.UI.ViewModels
         {
             string? message = outcome switch
             {
-                SignInOutcome.BadCredentials => automatic ? "Sign in required." : "Sign-in failed. Check your account and password.",
-                SignInOutcome.ReentryRequired => "Sign in required.",
-                SignInOutcome.ServiceUnavailable => "Server unavailable. Try again shortly.",
-                SignInOutcome.TransportFailure => "Online sign-in isn't available right now.",
+                SignInOutcome.Rejected => automatic ? "Sign in required." : "Sign-in failed. Check your account and password.",
+                SignInOutcome.NothingRemembered => "Sign in required.",
+                SignInOutcome.ServerUnavailable => "Server unavailable. Try again shortly.",
+                SignInOutcome.OnlineUnavailable => "Online sign-in isn't available right now.",
                 _ => null
             };
             OnUi(() =>
@@ -580,7 +580,7 @@ namespace NFSU2Launcher.UI.ViewModels
                 AccountMessage = message;
                 // After a failed automatic sign-in, the form is prefilled with the remembered
                 // account so the user only has to type the password.
-                if (outcome == SignInOutcome.BadCredentials && automatic)
+                if (outcome == SignInOutcome.Rejected && automatic)
                 {
                     var stored = _accounts.RememberedAccount;
                     if (stored is not null)
@@ -629,7 +629,7 @@ namespace NFSU2Launcher.UI.ViewModels
             // The pulse fires only on the transition out of an install or repair into a ready idle
             // state. _lastOperation must be compared before it is overwritten below, or the
             // transition is never seen.
-            bool finished = _lastOperation is OperationKind.Install or OperationKind.Repair
+            bool finished = _lastOperation is OperationKind.Repairing
                 && state.Operation == OperationKind.None
                 && p.Hero == HeroKind.Ready;
             _lastOperation = state.Operation;

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -13,7 +14,7 @@ public sealed partial class MainWindow : Window
     /// Runs only when the data context is already a MainViewModel; otherwise the view subscribes to
     /// nothing and never starts it.
     /// </summary>
-    private async void ConfigureAsync()
+    private async Task OnWindowOpenedAsync()
     {
         if (DataContext is not MainViewModel viewModel)
         {

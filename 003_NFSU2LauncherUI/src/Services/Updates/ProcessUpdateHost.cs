@@ -71,7 +71,7 @@ public sealed class ProcessUpdateHost : IUpdateHost
         {
             // UAC cancellation is reported separately from other failures so callers can tell the
             // user declined.
-            return new ElevatedLaunch(ElevationOutcome.Declined, null);
+            return new ElevatedLaunch(ElevationOutcome.Cancelled, null);
         }
         catch (Exception) { return new ElevatedLaunch(ElevationOutcome.Failed, null); }
     }

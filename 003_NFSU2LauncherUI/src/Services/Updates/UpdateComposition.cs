@@ -29,7 +29,7 @@ public static class UpdateComposition
         ReleaseVersion current, UpdatePaths paths)
     {
         // Both the service and the download source receive the same base address.
-        Uri address = new("https://updates.example/");
+        Uri address = new(LauncherUpdateChannel.Origin);
         return new LauncherUpdateService(
             address,
             current,

@@ -197,9 +197,9 @@ public sealed class WindowsAuthenticodeVerifier : IAuthenticodeVerifier
             if (status != 0)
             {
                 return new AuthenticodeResult(
-                    Ok: false,
-                    KeyFingerprintSha256: null,
-                    Error: $"WinVerifyTrust 0x{status:X8}");
+                    OsTrusted: false,
+                    SignerPublicKeySha256: null,
+                    Detail: $"WinVerifyTrust 0x{status:X8}");
             }
 
             // Read the signer certificate for public-key extraction.
@@ -210,7 +210,7 @@ public sealed class WindowsAuthenticodeVerifier : IAuthenticodeVerifier
                 .ToHexString(System.Security.Cryptography.SHA256
                     .HashData(cert.PublicKey.ExportSubjectPublicKeyInfo()))
                 .ToLowerInvariant();
-            return new AuthenticodeResult(Ok: true, KeyFingerprintSha256: fingerprint, Error: null);
+            return new AuthenticodeResult(OsTrusted: true, SignerPublicKeySha256: fingerprint, Detail: null);
         }
         finally
         {
