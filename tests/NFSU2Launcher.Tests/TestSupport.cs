@@ -26,6 +26,8 @@ public sealed class FakeServer : HttpMessageHandler
     public Dictionary<string, byte[]> Served { get; } = new();
     public Dictionary<string, string> Accounts { get; } = new() { ["racer"] = "secret" };
     public bool Offline { get; set; }
+    public string? ManifestName { get; set; } = "manifest.sha256";
+    public string? FilesBase { get; set; } = "files/";
     public HttpStatusCode? GrantStatus { get; set; }
     public List<string> Tokens { get; } = new();
 
@@ -51,7 +53,7 @@ public sealed class FakeServer : HttpMessageHandler
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        if (Offline)
+        if (Offline || request.RequestUri!.Host != new Uri(BaseUrl).Host)
             throw new HttpRequestException("No connection could be made.");
 
         var path = request.RequestUri!.AbsolutePath.TrimStart('/');
@@ -60,7 +62,7 @@ public sealed class FakeServer : HttpMessageHandler
         {
             "version.json" => Json(new
             {
-                channel = "test", version = "1.0.0", manifest = "manifest.sha256", filesBase = "files/",
+                channel = "test", version = "1.0.0", manifest = ManifestName, filesBase = FilesBase,
                 gameHost = "game.test", bootstrapPort = 10900, lobbyPort = 10901, controlPort = 10980,
                 controlAliasPort = 10981, racePort = 3658, launcherApiUrl = BaseUrl + "api/",
             }),
@@ -137,6 +139,8 @@ public sealed class Harness : IDisposable
         Func<string, IReadOnlyList<ManifestEntry>, LocalScanResult, UpdateMetadata, LaunchMode, GameLaunchResult>? prepare = null)
     {
         Folder = new TempGame(Server);
+        Directory.CreateDirectory(Folder.Settings);
+        File.WriteAllText(Path.Combine(Folder.Settings, "settings.json"), $"{{\"UpdateServerBaseUrl\": \"{FakeServer.BaseUrl}\"}}");
         App = new LauncherApplication(Server.Dependencies(Folder.Settings, online, prepare));
         App.LogWritten += entry => { lock (Log) Log.Add(entry.Message); };
         App.SelectGameDirectory(Folder.Game);
