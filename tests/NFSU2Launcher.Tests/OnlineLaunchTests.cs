@@ -85,7 +85,8 @@ public class OnlineLaunchTests
         var server = new MemoryGrantServer();
         var starter = new FakeStarter();
         Task<string>? reply = null;
-        starter.OnStart = started => reply = game(started, server);
+        FakeStarter.FakeGame? startedGame = null;
+        starter.OnStart = started => reply = game(startedGame = started, server);
         var api = new FakeServer { GrantStatus = grantStatus };
         api.Tokens.Add("token-1");
         using var client = new LauncherApiClient(FakeServer.BaseUrl + "api/", api);
@@ -94,6 +95,7 @@ public class OnlineLaunchTests
         var result = await coordinator.RunAsync("SPEED2.exe", "/game", ct => client.RequestGrantAsync("token-1", ct), null, CancellationToken.None);
 
         Assert.True(server.Disposed);
+        Assert.True(startedGame!.Disposed);
         var locator = Assert.Single(starter.Started)![GrantPipeProtocol.EnvironmentVariable];
         Assert.True(GrantPipeProtocol.IsValidShortName(locator[GrantPipeProtocol.PipeNamePrefix.Length..]), locator);
         return (result, reply is null ? null : await reply.WaitAsync(TimeSpan.FromSeconds(5)));
@@ -176,5 +178,6 @@ public class OnlineLaunchTests
         Assert.False(h.App.State.Account.SignedIn);
         Assert.Equal("Session expired. Sign in again.", h.App.State.Account.Message);
         Assert.Equal("Online login refused by the server.", h.App.State.StatusText);
+        Assert.Contains("Game started; waiting for online login...", h.Log);
     }
 }

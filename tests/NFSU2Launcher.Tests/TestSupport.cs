@@ -35,7 +35,8 @@ public sealed class FakeServer : HttpMessageHandler
     public LauncherApplicationDependencies Dependencies(
         string settingsDirectory,
         OnlineLaunchCoordinator? online = null,
-        Func<string, IReadOnlyList<ManifestEntry>, LocalScanResult, UpdateMetadata, LaunchMode, GameLaunchResult>? prepare = null)
+        Func<string, IReadOnlyList<ManifestEntry>, LocalScanResult, UpdateMetadata, LaunchMode, GameLaunchResult>? prepare = null,
+        Func<string, WriteAccess>? probeWriteAccess = null)
     {
         var defaults = LauncherApplicationDependencies.CreateDefault(new JsonLauncherSettingsStore(settingsDirectory));
         return new LauncherApplicationDependencies
@@ -43,6 +44,7 @@ public sealed class FakeServer : HttpMessageHandler
             Settings = defaults.Settings,
             OnlineLaunch = online ?? defaults.OnlineLaunch,
             PrepareLaunch = prepare ?? defaults.PrepareLaunch,
+            ProbeWriteAccess = probeWriteAccess ?? defaults.ProbeWriteAccess,
             CreateUpdateClient = url => new UpdateClient(url, this),
             CreateApiClient = url => new LauncherApiClient(url, this),
         };
@@ -136,12 +138,13 @@ public sealed class Harness : IDisposable
 {
     public Harness(
         OnlineLaunchCoordinator? online = null,
-        Func<string, IReadOnlyList<ManifestEntry>, LocalScanResult, UpdateMetadata, LaunchMode, GameLaunchResult>? prepare = null)
+        Func<string, IReadOnlyList<ManifestEntry>, LocalScanResult, UpdateMetadata, LaunchMode, GameLaunchResult>? prepare = null,
+        Func<string, WriteAccess>? probeWriteAccess = null)
     {
         Folder = new TempGame(Server);
         Directory.CreateDirectory(Folder.Settings);
         File.WriteAllText(Path.Combine(Folder.Settings, "settings.json"), $"{{\"UpdateServerBaseUrl\": \"{FakeServer.BaseUrl}\"}}");
-        App = new LauncherApplication(Server.Dependencies(Folder.Settings, online, prepare));
+        App = new LauncherApplication(Server.Dependencies(Folder.Settings, online, prepare, probeWriteAccess));
         App.LogWritten += entry => { lock (Log) Log.Add(entry.Message); };
         App.SelectGameDirectory(Folder.Game);
     }
