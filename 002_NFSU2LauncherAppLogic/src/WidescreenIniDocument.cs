@@ -13,8 +13,8 @@ public sealed class WidescreenIniDocument
 
     /// <summary>
     /// One physical line. For a key line, Prefix runs through the '=' and its following spaces,
-    /// Value is the trimmed value and Suffix the trailing spaces; other lines keep all their text
-    /// in Prefix.
+    /// Value is the trimmed value up to any // comment and Suffix the spaces and comment after it;
+    /// other lines keep all their text in Prefix.
     /// </summary>
     private sealed class Line
     {
@@ -107,7 +107,9 @@ public sealed class WidescreenIniDocument
         var valueStart = equals + 1;
         while (valueStart < content.Length && char.IsWhiteSpace(content[valueStart]))
             valueStart++;
-        var valueEnd = content.Length;
+        var valueEnd = content.IndexOf("//", valueStart, StringComparison.Ordinal);
+        if (valueEnd < 0)
+            valueEnd = content.Length;
         while (valueEnd > valueStart && char.IsWhiteSpace(content[valueEnd - 1]))
             valueEnd--;
 

@@ -82,9 +82,11 @@ public class CheckRepairPlayTests
         await h.App.PlayAsync();
 
         Assert.Equal(ConfigStatus.OK, h.App.State.Config.Status);
-        var config = File.ReadAllText(h.Folder.PathOf("scripts/net_u2.ini"));
-        Assert.Contains("host = game.test\n", config);
-        Assert.Contains("bootstrap_port = 10900\n", config);
+        Assert.Equal(
+            "[network]\nenabled = true\nhost = game.test\nbootstrap_port = 10900\nlobby_port = 10901\ncontrol_port = 10980\n"
+            + "control_alias_port = 10981\nrace_port = 3658\n\n[lan]\nenabled = true\nhost = game.test\nport = 10900\n"
+            + "inject_server = true\n\n[patches]\nenabled = true\n\n[logging]\nenabled = true\nudp_trace = false\n",
+            File.ReadAllText(h.Folder.PathOf("scripts/net_u2.ini")));
         Assert.Equal("Launch failed.", h.App.State.StatusText);
         Assert.Contains(h.Log, line => line.Contains("only supported on Windows"));
     }

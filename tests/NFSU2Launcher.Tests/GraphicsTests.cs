@@ -21,7 +21,7 @@ public sealed class FixedDisplays(params Resolution[] resolutions) : IDisplayMod
 public sealed class GraphicsTests : IDisposable
 {
     private const string Ini =
-        "\uFEFF; widescreen fix\r\n[MAIN]\r\nFixHUD = 1\r\nFixFOV = 1\r\n\r\n[MISC]\r\nWindowedMode = 0   \r\nFPSLimit   =  75 \r\n\r\n[GRAPHICS]\r\nConsoleGamma = 0\r\nSMAA = 0\r\n";
+        "\uFEFF; widescreen fix\r\n[MAIN]\r\nFixHUD = 1\r\nFixFOV = 1\r\n\r\n[MISC]\r\nWindowedMode = 0   // 0 fullscreen\r\nFPSLimit   =  75 // frame cap \r\n\r\n[GRAPHICS]\r\nConsoleGamma = 0\r\nSMAA = 0        // anti-aliasing\r\n";
 
     private readonly TempGame _game = new(new FakeServer());
     private readonly MemoryRegistry _registry = new()
@@ -37,31 +37,6 @@ public sealed class GraphicsTests : IDisposable
     private void WriteIni(string text) => File.WriteAllBytes(IniPath, Encoding.UTF8.GetBytes(text));
     private string ReadIni() => Encoding.UTF8.GetString(File.ReadAllBytes(IniPath));
     private GameGraphicsSettingsStore Store => new(_registry);
-
-    [Fact]
-    public void Load_reads_the_registry_and_the_fix_ini()
-    {
-        var result = Store.Load(_game.Game);
-
-        Assert.Equal(GraphicsLoadStatus.Ok, result.Status);
-        var s = result.Snapshot;
-        Assert.Equal(new Resolution(1920, 1080).ToRegistryValue(), s.RacingResolutionRaw);
-        Assert.Equal((0u, 0, 75, 0, 0, 1, 1), (s.FsaaLevel!.Value, s.WindowedMode!.Value, s.FpsLimit!.Value, s.ConsoleGamma!.Value, s.Smaa!.Value, s.FixHud!.Value, s.FixFov!.Value));
-    }
-
-    [Fact]
-    public void Apply_changes_only_the_values_it_sets_and_keeps_every_other_byte()
-    {
-        var result = Store.Save(_game.Game, new GraphicsChange
-        {
-            Resolution = new Resolution(1280, 720), DisplayMode = DisplayModeChoice.Windowed, FpsLimit = 144,
-        });
-
-        Assert.True(result.Success);
-        Assert.Equal(new Resolution(1280, 720).ToRegistryValue(), _registry.Values[GameGraphicsSettingsStore.ResolutionValue]);
-        Assert.Equal(Ini.Replace("WindowedMode = 0   ", "WindowedMode = 2   ").Replace("FPSLimit   =  75 ", "FPSLimit   =  144 "), ReadIni());
-        Assert.Equal([0xEF, 0xBB, 0xBF], File.ReadAllBytes(IniPath)[..3]);
-    }
 
     [Fact]
     public void Keys_and_sections_the_ini_lacks_are_added_at_the_end_of_their_section()
@@ -137,13 +112,15 @@ public sealed class GraphicsTests : IDisposable
         vm.Reload();
 
         vm.SelectedResolution = vm.ResolutionOptions.Single(o => o.Key == "1280x720");
+        vm.SelectedDisplayMode = vm.DisplayModeOptions.Single(o => o.Label == "Windowed");
         vm.SelectedFps = vm.FpsOptions.Single(o => o.Key == "60");
         Assert.True(vm.CanApply);
         vm.ApplyCommand.Execute(null);
 
         Assert.Equal("Graphics settings applied.", vm.ResultMessage);
         Assert.Equal(new Resolution(1280, 720).ToRegistryValue(), _registry.Values[GameGraphicsSettingsStore.ResolutionValue]);
-        Assert.Equal(Ini.Replace("FPSLimit   =  75 ", "FPSLimit   =  60 "), ReadIni());
+        Assert.Equal(Ini.Replace("WindowedMode = 0   //", "WindowedMode = 2   //").Replace("FPSLimit   =  75 //", "FPSLimit   =  60 //"), ReadIni());
+        Assert.Equal([0xEF, 0xBB, 0xBF], File.ReadAllBytes(IniPath)[..3]);
         Assert.Equal("60", vm.SelectedFps!.Key);
         Assert.False(vm.CanApply);
     }

@@ -80,14 +80,14 @@ public class OnlineLaunchTests
 {
     /// <summary>Runs the coordinator with the game's part played by <paramref name="game"/>; returns the result and the reply the game read.</summary>
     private static async Task<(OnlineLaunchResult Result, string? Reply)> RunOnline(
-        Func<FakeStarter.FakeGame, MemoryGrantServer, Task<string>?> game, HttpStatusCode? grantStatus = null)
+        Func<FakeStarter.FakeGame, MemoryGrantServer, Task<string>?> game)
     {
         var server = new MemoryGrantServer();
         var starter = new FakeStarter();
         Task<string>? reply = null;
         FakeStarter.FakeGame? startedGame = null;
         starter.OnStart = started => reply = game(startedGame = started, server);
-        var api = new FakeServer { GrantStatus = grantStatus };
+        var api = new FakeServer();
         api.Tokens.Add("token-1");
         using var client = new LauncherApiClient(FakeServer.BaseUrl + "api/", api);
         var coordinator = new OnlineLaunchCoordinator(_ => server, starter, TimeSpan.FromMilliseconds(300), null);
@@ -122,10 +122,6 @@ public class OnlineLaunchTests
 
         var stranger = await RunOnline((game, server) => { _ = server.ConnectAsync(999, GrantPipeProtocol.Request); return null; });
         Assert.Equal(new OnlineLaunchResult("Online login refused: unexpected pipe client.", "client_not_launched_game"), stranger.Result);
-
-        var refused = await RunOnline((_, server) => server.ConnectAsync(4242, GrantPipeProtocol.Request), HttpStatusCode.Unauthorized);
-        Assert.Equal(new OnlineLaunchResult("Online login refused by the server.", "api_status_401"), refused.Result);
-        Assert.Equal("err v1 grant_failed\n", refused.Reply);
     }
 
     [Fact]
@@ -156,11 +152,11 @@ public class OnlineLaunchTests
     [Fact]
     public async Task Play_online_signs_in_starts_the_game_with_the_locator_and_a_401_grant_signs_out()
     {
-        var server = new MemoryGrantServer();
+        MemoryGrantServer? server = null;
         var starter = new FakeStarter();
         Task<string>? reply = null;
-        starter.OnStart = game => reply = server.ConnectAsync(game.ProcessId, GrantPipeProtocol.Request);
-        using var h = new Harness(new OnlineLaunchCoordinator(_ => server, starter, null, null), Prepared);
+        starter.OnStart = game => reply = server!.ConnectAsync(game.ProcessId, GrantPipeProtocol.Request);
+        using var h = new Harness(new OnlineLaunchCoordinator(_ => server = new MemoryGrantServer(), starter, null, null), Prepared);
 
         await h.App.PlayOnlineAsync();
         Assert.Equal("Sign in to play online.", h.App.State.StatusText);
@@ -168,11 +164,17 @@ public class OnlineLaunchTests
 
         await h.App.SignInAsync("racer", "secret");
         Assert.True(h.App.State.Account.SignedIn);
-        h.Server.GrantStatus = HttpStatusCode.Unauthorized;
 
         await h.App.PlayOnlineAsync();
 
         Assert.StartsWith(GrantPipeProtocol.PipeNamePrefix, Assert.Single(starter.Started)![GrantPipeProtocol.EnvironmentVariable]);
+        Assert.Matches("^ok v1 nonce=[0-9A-F]+ id=racer persona=Racer ttl=30\n$", await reply!);
+        Assert.Equal("Online login sent to the game.", h.App.State.StatusText);
+        Assert.True(h.App.State.Account.SignedIn);
+
+        h.Server.GrantStatus = HttpStatusCode.Unauthorized;
+        await h.App.PlayOnlineAsync();
+
         Assert.Equal("err v1 grant_failed\n", await reply!);
         Assert.Contains("[launcher]\nmode = online\n", File.ReadAllText(h.Folder.PathOf("scripts/net_u2.ini")));
         Assert.False(h.App.State.Account.SignedIn);
