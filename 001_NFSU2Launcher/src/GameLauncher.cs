@@ -55,7 +55,7 @@ public static class GameLauncher
             };
             // Success only means the process started; a game that exits at once is still reported
             // as launched.
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
             return new GameLaunchResult { Success = true, Message = "Launched SPEED2.exe." };
         }
         catch (Exception ex)

@@ -88,7 +88,8 @@ public sealed class LauncherApiClient : IDisposable
 
                 // A missing or non-integer expires_in becomes 0, and negatives are clamped to 0,
                 // so the token expires immediately; e.g. expires_in 3600 gives now plus one hour.
-                var expiresIn = root.TryGetProperty("expires_in", out var expiresEl) && expiresEl.TryGetInt64(out var e)
+                var expiresIn = root.TryGetProperty("expires_in", out var expiresEl)
+                    && expiresEl.ValueKind == JsonValueKind.Number && expiresEl.TryGetInt64(out var e)
                     ? e
                     : 0;
 

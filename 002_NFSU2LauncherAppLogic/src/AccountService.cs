@@ -116,7 +116,7 @@ public sealed class AccountService
         // network call.
         account = (account ?? string.Empty).Trim();
 
-        SignInOutcome outcome = await AttemptAsync(account, password, CancellationToken.None);
+        SignInOutcome outcome = await AttemptAsync(account, password, CancellationToken.None, typed: true);
         if (outcome != SignInOutcome.Success)
         {
             return outcome;
@@ -268,7 +268,7 @@ public sealed class AccountService
         return outcome;
     }
 
-    private async Task<SignInOutcome> AttemptAsync(string account, string password, CancellationToken cancellationToken)
+    private async Task<SignInOutcome> AttemptAsync(string account, string password, CancellationToken cancellationToken, bool typed = false)
     {
         // An empty password is reported as Rejected without contacting anything. Through the
         // remembered path, that also sets re-entry.
@@ -283,10 +283,11 @@ public sealed class AccountService
         }
 
         // Waiting may end because another sign-in finished. The existing session is then reported
-        // as Success without signing in again.
+        // as Success without signing in again; typed credentials were not tried, so the form gets
+        // Skipped and nothing it holds is stored.
         if (_app.State.Account.SignedIn)
         {
-            return SignInOutcome.Success;
+            return typed ? SignInOutcome.Skipped : SignInOutcome.Success;
         }
 
         await _app.SignInAsync(account, password);

@@ -77,6 +77,23 @@ public class AccountServiceTests
     }
 
     [Fact]
+    public async Task A_form_sign_in_takes_an_unreadable_expiry_as_none_and_over_a_live_session_stores_nothing()
+    {
+        using var h = new Harness();
+        var store = new MemoryCredentialStore();
+        var accounts = new AccountService(h.App, store);
+
+        h.Server.ExpiresIn = "3600";
+        Assert.Equal(SignInOutcome.Success, await accounts.SignInAsync("racer", "secret", remember: true));
+        Assert.True(h.App.State.Account.ExpiresAt <= DateTimeOffset.UtcNow);
+
+        Assert.Equal(SignInOutcome.Skipped, await accounts.SignInAsync("racer", "typo", remember: true));
+        Assert.Equal("secret", store.Stored!.Password);
+        Assert.Equal(SignInOutcome.Skipped, await accounts.SignInAsync("racer", "typo", remember: false));
+        Assert.NotNull(store.Stored);
+    }
+
+    [Fact]
     public async Task Without_a_credential_store_nothing_is_remembered()
     {
         using var h = new Harness();

@@ -1,4 +1,5 @@
 using NFSU2Launcher.AppLogic;
+using NFSU2Launcher.UI.ViewModels;
 using Xunit;
 
 namespace NFSU2Launcher.Tests;
@@ -66,5 +67,35 @@ public class FolderAndServerTests
         await h.App.RefreshServerAsync();
         Assert.Equal((ServerStatus.Offline, "No connection could be made."), (h.App.State.Server.Status, h.App.State.Server.Error));
         Assert.Equal("Server offline.", h.App.State.StatusText);
+    }
+
+    private sealed class QueuedDispatcher : IUiDispatcher
+    {
+        public readonly System.Collections.Concurrent.ConcurrentQueue<Action> Queue = new();
+        public bool Running { get; private set; }
+        public void Post(Action action) => Queue.Enqueue(action);
+
+        public void RunAll()
+        {
+            Running = true;
+            while (Queue.TryDequeue(out var action)) action();
+            Running = false;
+        }
+    }
+
+    [Fact]
+    public async Task Started_off_the_ui_thread_the_window_hears_of_the_server_only_through_the_dispatcher()
+    {
+        using var h = new Harness();
+        var ui = new QueuedDispatcher();
+        var viewModel = new MainViewModel(h.App, new AccountService(h.App, new NullCredentialStore()), ui);
+        var offUiThread = new List<string?>();
+        viewModel.PropertyChanged += (_, e) => { if (!ui.Running) lock (offUiThread) offUiThread.Add(e.PropertyName); };
+
+        await Task.Run(viewModel.StartAsync);
+        ui.RunAll();
+
+        Assert.Empty(offUiThread);
+        Assert.True(viewModel.IsServerOnline);
     }
 }

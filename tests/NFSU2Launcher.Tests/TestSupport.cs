@@ -29,6 +29,7 @@ public sealed class FakeServer : HttpMessageHandler
     public string? ManifestName { get; set; } = "manifest.sha256";
     public string? FilesBase { get; set; } = "files/";
     public HttpStatusCode? GrantStatus { get; set; }
+    public object? ExpiresIn { get; set; } = 3600;
     public List<string> Tokens { get; } = new();
 
     /// <summary>The program's own dependencies, but for the server, and the launch seams a test hands in.</summary>
@@ -85,7 +86,7 @@ public sealed class FakeServer : HttpMessageHandler
             return new HttpResponseMessage(HttpStatusCode.Unauthorized);
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         Tokens.Add(token);
-        return Json(new { token, expires_in = 3600 });
+        return Json(new { token, expires_in = ExpiresIn });
     }
 
     private HttpResponseMessage Grant(string? token)

@@ -150,7 +150,8 @@ public sealed class LauncherUpdateService
 					await fs.FlushAsync(ct).ConfigureAwait(false);
 					// Exactly meta.Size bytes: enforced during the stream and
 					// verified again afterwards.
-					if (fs.Length != meta.Size) return Fail(part, UpdateFailure.Size);
+					// The stream is closed first so the partial file can be deleted.
+					if (fs.Length != meta.Size) { fs.Dispose(); return Fail(part, UpdateFailure.Size); }
 				}
 				// The move happens only after the stream closes, so a partial file never sits at
 				// the candidate path.

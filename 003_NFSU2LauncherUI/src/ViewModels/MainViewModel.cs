@@ -416,7 +416,8 @@ namespace NFSU2Launcher.UI.ViewModels
                 // running off the UI thread.
                 OnUi(() => AccountName = remembered);
             }
-            RefreshNow();
+            // Posted for the same reason: RefreshNow raises property and command notifications.
+            OnUi(RefreshNow);
             // An exception from the health acknowledgement is ignored so it cannot stop startup.
             try { _health?.Acknowledge(); } catch (Exception) { }
             StartUpdateCheck();
