@@ -3,13 +3,12 @@ using System.Text;
 namespace NFSU2Launcher;
 
 /// <summary>
-/// Controlled writer for the launcher-managed playgame config (§6 Step Four,
-/// Q22-Q24). Decides where the file goes — the caller supplies the base directory,
-/// this class owns the filename.
+/// Controlled writer for the launcher-managed playgame config. Decides where the file goes —
+/// the caller supplies the base directory, this class owns the filename.
 /// </summary>
 public static class GameConfigWriter
 {
-    // No BOM (Q22).
+    // No BOM.
     private static readonly UTF8Encoding Utf8NoBom = new(encoderShouldEmitUTF8Identifier: false);
 
     // CreateDirectory is a no-op for an existing directory; File.Move(overwrite: true)
@@ -47,7 +46,7 @@ public static class GameConfigWriter
 
         try
         {
-            // CreateDirectory is a no-op for an existing directory (Q23), so it does not
+            // CreateDirectory is a no-op for an existing directory, so it does not
             // need a separate existence check.
             System.IO.Directory.CreateDirectory(directory);
 
@@ -74,7 +73,7 @@ public static class GameConfigWriter
     }
 
     /// <summary>
-    /// Read-only config probe (§6.1/§8.2, FP-CFG-1) for the install report's CONFIG
+    /// Read-only config probe for the install report's CONFIG
     /// section: OK / MISSING / OUTDATED / UNSAFE / ERROR. Rides the same PathSafety
     /// allowlist and the same file bytes the writer produces — an exact comparison
     /// against a freshly built expected ini. Never writes.
@@ -129,7 +128,7 @@ public static class GameConfigWriter
     }
 
     /// <summary>
-    /// The check/repair/install-report form (§6.1): try <see cref="LaunchMode.Normal"/>
+    /// The check/repair/install-report form: try <see cref="LaunchMode.Normal"/>
     /// first; if that reports OUTDATED, a file matching <see cref="LaunchMode.Online"/>
     /// is reported OK. Otherwise the normal-mode result stands.
     /// </summary>

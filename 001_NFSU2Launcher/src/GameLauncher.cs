@@ -5,7 +5,7 @@ using System.Runtime.Versioning;
 namespace NFSU2Launcher;
 
 /// <summary>
-/// Controlled launcher for SPEED2.exe (§6 Step Four: FR-014, FR-015, Q36/Q37).
+/// Controlled launcher for SPEED2.exe.
 /// The only code that runs the game. Launches directly with the game folder as
 /// the working directory, shell-launching the resolved path of the manifest's
 /// SPEED2.exe entry — never once-over-the-whole-folder for the first .exe.
@@ -67,8 +67,8 @@ public static class GameLauncher
     /// <summary>
     /// Everything <see cref="Launch"/> does before actually starting the process
     /// (preflight, executable resolution, platform gate). <paramref name="mode"/>
-    /// rides through to <see cref="GameConfigWriter.Validate(string, UpdateMetadata, LaunchMode)"/>
-    /// (FP-CFG-1), so the config is re-validated against exactly the mode about to
+    /// rides through to <see cref="GameConfigWriter.Validate(string, UpdateMetadata, LaunchMode)"/>,
+    /// so the config is re-validated against exactly the mode about to
     /// be launched with.
     /// </summary>
     public static GameLaunchResult Prepare(
@@ -91,7 +91,7 @@ public static class GameLauncher
                 + "Run --repair first.");
         }
 
-        // FP-CFG-1 §7.4: --play re-validates the single on-disk config immediately
+        // --play re-validates the single on-disk config immediately
         // before launch, against exactly the mode it is about to run in.
         var config = GameConfigWriter.Validate(gameDirectory, metadata, mode);
         if (config.Status != ConfigStatus.OK)
@@ -115,7 +115,7 @@ public static class GameLauncher
             return Failure("Refusing to launch: SPEED2.exe is not a managed manifest entry.");
         }
 
-        // Q37: resolve the game launch target from the manifest path, run through the
+        // Resolve the game launch target from the manifest path, run through the
         // shared allowlist — never once-over-the-whole-folder for the first .exe.
         var fullPath = LocalInstallScanner.ResolveSafePath(gameDirectory, spec.Path);
         if (fullPath is null)
@@ -129,7 +129,7 @@ public static class GameLauncher
             return Failure($"Refusing to launch: SPEED2.exe was not found at {fullPath}.");
         }
 
-        // Q36: native Windows launch only — no Wine, no Proton.
+        // Native Windows launch only — no Wine, no Proton.
         if (!OperatingSystem.IsWindows())
         {
             return Failure(

@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 namespace NFSU2Launcher;
 
 /// <summary>
-/// Native-launcher side of the grant pipe exchange (GRANT_BEARER §8). The
+/// Native-launcher side of the grant pipe exchange. The
 /// transport is injected as <see cref="IGrantPipeConnection"/> so the whole
 /// exchange is provable without a real pipe.
 /// </summary>

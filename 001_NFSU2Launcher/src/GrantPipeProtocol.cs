@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace NFSU2Launcher;
 
 /// <summary>
-/// Pure grant-pipe protocol helpers (GRANT_BEARER §8): fixed request/response
+/// Pure grant-pipe protocol helpers: fixed request/response
 /// byte literals, reply mapping from the canonical grant body, and the random
 /// per-session pipe name/locator. No OS calls, no PID/process-tree logic —
 /// that lives in <see cref="GrantExchange"/>.
@@ -19,7 +19,7 @@ public static class GrantPipeProtocol
 
     /// <summary>
     /// The fixed client request: the exact ASCII LF-terminated line
-    /// <c>grant v1 underground2\n</c> (22 bytes, §8.2).
+    /// <c>grant v1 underground2\n</c> (22 bytes).
     /// </summary>
     public const string Request = "grant v1 underground2\n";
     /// <summary>
@@ -49,13 +49,13 @@ public static class GrantPipeProtocol
     private static readonly Regex PersonaPattern =
         new(@"^[A-Za-z0-9_-]{1,15}$", RegexOptions.CultureInvariant);
 
-    /// <summary>Removes the locator from the launcher's own environment (plan §8.2).</summary>
+    /// <summary>Removes the locator from the launcher's own environment.</summary>
     public static void ClearInheritedLocator() =>
         Environment.SetEnvironmentVariable(EnvironmentVariable, null);
 
     /// <summary>
     /// A pipe short name with a 32-hex-char suffix from OS randomness. Uses
-    /// <see cref="RandomNumberGenerator"/> — never a seeded <c>Random</c> (plan §8.1).
+    /// <see cref="RandomNumberGenerator"/> — never a seeded <c>Random</c>.
     /// </summary>
     public static string NewPipeShortName()
     {
@@ -68,7 +68,7 @@ public static class GrantPipeProtocol
     public static bool IsValidShortName(string? shortName) =>
         shortName is not null && ShortNamePattern.IsMatch(shortName);
 
-    /// <summary>Builds the env-var VALUE from a short name; the two are never mixed (plan §8.1).</summary>
+    /// <summary>Builds the env-var VALUE from a short name; the two are never mixed.</summary>
     public static string LocatorFor(string shortName)
     {
         // Rejecting anything but a generated short name keeps a full pipe path or other text out
@@ -82,7 +82,7 @@ public static class GrantPipeProtocol
     }
 
     /// <summary>
-    /// Exact byte equality against the fixed 22-byte request (§8.2).
+    /// Exact byte equality against the fixed 22-byte request.
     /// </summary>
     public static bool IsValidRequest(ReadOnlySpan<byte> message) =>
         message.SequenceEqual(System.Text.Encoding.ASCII.GetBytes(Request));
@@ -93,7 +93,7 @@ public static class GrantPipeProtocol
 
     /// <summary>
     /// Maps a primary <c>client/grant</c> response body to the canonical pipe
-    /// reply (§8.3). A defense-in-depth map-time re-check of the body — every
+    /// reply. A defense-in-depth map-time re-check of the body — every
     /// Fail path carries a stable, secret-free <c>Reason</c> token for the
     /// caller's log layer.
     /// </summary>

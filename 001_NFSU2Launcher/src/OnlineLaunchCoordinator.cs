@@ -7,7 +7,7 @@ namespace NFSU2Launcher;
 public sealed record OnlineLaunchResult(string Status, string Detail);
 
 /// <summary>
-/// Runs the plain launch, and the online launch with its one-shot grant pipe (GRANT_BEARER §8):
+/// Runs the plain launch, and the online launch with its one-shot grant pipe:
 /// a fresh pipe, the game started with its locator, then one exchange for that game's process,
 /// raced against the game's exit and the login wait limit.
 /// </summary>
