@@ -1,8 +1,3 @@
-using NFSU2Launcher.AppLogic;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Windows;
-
 namespace NFSU2Launcher.AppLogic;
 
 /// <summary>Counts carried by the Integrity panel.</summary>

@@ -1,4 +1,3 @@
-using NFSU2Launcher.AppLogic;
 using System;
 
 namespace NFSU2Launcher.AppLogic;

@@ -1,9 +1,3 @@
-using NFSU2Launcher.AppLogic;
-using System;
-using System.Net.Http;
-using System.Runtime.CompilerServices;
-using System.Windows;
-
 namespace NFSU2Launcher.AppLogic;
 
 /// <summary>Server state as reported by the launcher server's metadata.</summary>

@@ -1,9 +1,5 @@
-using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
-using Avalonia.Styling;
-using Avalonia.Themes.Fluent;
-using Avalonia.Media;
 using NFSU2Launcher.AppLogic;
 using NFSU2Launcher.AppLogic.Updates;
 using NFSU2Launcher.UI.Services;

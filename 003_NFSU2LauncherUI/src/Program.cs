@@ -1,6 +1,4 @@
 using Avalonia;
-using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using NFSU2Launcher.AppLogic.Updates;
 using NFSU2Launcher.UI.Services.Updates;
 

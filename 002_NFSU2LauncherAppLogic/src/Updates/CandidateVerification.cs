@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace NFSU2Launcher.AppLogic.Updates;
 
 /// <summary>

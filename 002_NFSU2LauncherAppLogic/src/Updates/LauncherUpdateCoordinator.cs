@@ -1,5 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
 
 namespace NFSU2Launcher.AppLogic.Updates;
 

@@ -1,6 +1,3 @@
-using NFSU2Launcher.UI.Presentation;
-using NFSU2Launcher.UI.Services;
-
 namespace NFSU2Launcher.UI.ViewModels;
 
 /// <summary>

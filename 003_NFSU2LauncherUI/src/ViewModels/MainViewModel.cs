@@ -1,7 +1,4 @@
 using System;
-using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
