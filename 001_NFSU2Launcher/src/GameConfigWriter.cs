@@ -27,7 +27,7 @@ public static class GameConfigWriter
         // means the combined path left the allowed area.
         var fullPath = PathSafety.ResolveSafeWritePath(
             gameDirectory,
-            "scripts/net_u2.ini");
+            LauncherManagedPaths.NetU2IniRelativePath);
 
         if (fullPath is null)
         {
@@ -84,7 +84,7 @@ public static class GameConfigWriter
         // Uses the same resolution as Write, so a path Write would refuse is reported UNSAFE
         // rather than MISSING.
         var path = PathSafety.ResolveSafeWritePath(
-            gameDirectory, "scripts/net_u2.ini");
+            gameDirectory, LauncherManagedPaths.NetU2IniRelativePath);
         if (path is null)
         {
             return new ConfigValidationResult

@@ -108,8 +108,8 @@ public static class GameLauncher
         // Matches SPEED2.exe at the root or as the last segment of any subfolder path,
         // case-insensitively; the first such entry in manifest order wins.
         var spec = entries.FirstOrDefault(e =>
-            string.Equals(e.Path, "SPEED2.exe", StringComparison.OrdinalIgnoreCase)
-            || e.Path.EndsWith("/SPEED2.exe", StringComparison.OrdinalIgnoreCase));
+            string.Equals(e.Path, LauncherConfig.TargetFileName, StringComparison.OrdinalIgnoreCase)
+            || e.Path.EndsWith("/" + LauncherConfig.TargetFileName, StringComparison.OrdinalIgnoreCase));
         if (spec is null)
         {
             return Failure("Refusing to launch: SPEED2.exe is not a managed manifest entry.");

@@ -57,9 +57,9 @@ public static class GraphicsMappings
     {
         return choice switch
         {
-            AntiAliasingChoice.Off => (0u, 0),
-            AntiAliasingChoice.Smaa => (0u, 1),
-            AntiAliasingChoice.GameMaximum => (3u, 0),
+            AntiAliasingChoice.Off => (FsaaOff, 0),
+            AntiAliasingChoice.Smaa => (FsaaOff, 1),
+            AntiAliasingChoice.GameMaximum => (FsaaMaximum, 0),
             _ => throw new ArgumentOutOfRangeException(nameof(choice)),
         };
     }
@@ -67,17 +67,17 @@ public static class GraphicsMappings
     /// <summary>Null when the pair is not one this control models.</summary>
     public static AntiAliasingChoice? FromAntiAliasing(uint? fsaa, int? smaa)
     {
-        if (fsaa == 0 && smaa == 0)
+        if (fsaa == FsaaOff && smaa == 0)
         {
             return AntiAliasingChoice.Off;
         }
 
-        if (fsaa == 0 && smaa == 1)
+        if (fsaa == FsaaOff && smaa == 1)
         {
             return AntiAliasingChoice.Smaa;
         }
 
-        if (fsaa == 3 && smaa == 0)
+        if (fsaa == FsaaMaximum && smaa == 0)
         {
             return AntiAliasingChoice.GameMaximum;
         }
@@ -91,8 +91,8 @@ public static class GraphicsMappings
     /// FSAA at maximum together with SMAA 1 in the fix file.
     /// </summary>
     public static bool IsConflictingAntiAliasing(uint? fsaa, int? smaa) =>
-        fsaa == 3 && smaa == 1;
+        fsaa == FsaaMaximum && smaa == 1;
 
     /// <summary>The FPS limit presets, ordered as listed. <see cref="IsValidFpsLimit"/> is the acceptance rule.</summary>
-    public static readonly IReadOnlyList<int> FpsPresets = [-1, 0, 60, 120, 144, 165, 240];
+    public static readonly IReadOnlyList<int> FpsPresets = [FpsMonitorRefreshRate, FpsUnlimited, 60, 120, 144, 165, 240];
 }

@@ -241,7 +241,7 @@ public sealed class LauncherApplication : IDisposable
             var client = CreateUpdateClient();
             using (client)
             {
-                UpdateMetadata metadata = await client.GetVersionMetadataAsync("version.json");
+                UpdateMetadata metadata = await client.GetVersionMetadataAsync(LauncherConfig.VersionJsonEndpoint);
                 SetServerOnline(metadata);
                 apiUrl = metadata.LauncherApiUrl;
             }
@@ -734,7 +734,7 @@ public sealed class LauncherApplication : IDisposable
     private async Task<(UpdateMetadata Metadata, List<ManifestEntry> Entries)> FetchServerStateAsync(
         UpdateClient client)
     {
-        UpdateMetadata metadata = await client.GetVersionMetadataAsync("version.json");
+        UpdateMetadata metadata = await client.GetVersionMetadataAsync(LauncherConfig.VersionJsonEndpoint);
         SetServerOnline(metadata);
 
         // Missing manifest or filesBase values are thrown as errors, so callers treat a malformed
@@ -783,13 +783,13 @@ public sealed class LauncherApplication : IDisposable
                 return true;
             case WriteAccess.ElevationRequired:
                 Mutate(s => s with { AdministratorRequired = true });
-                Log("Administrator access is required to update this game installation.");
-                SetStatus("Administrator access is required to update this game installation.");
+                Log(LauncherMessages.AdministratorRequired);
+                SetStatus(LauncherMessages.AdministratorRequired);
                 return false;
             default:
                 Mutate(s => s with { GameFolderNotWritable = true });
-                Log("The game folder can't be written to. Check that it exists and isn't read-only.");
-                SetStatus("The game folder can't be written to. Check that it exists and isn't read-only.");
+                Log(LauncherMessages.GameFolderNotWritable);
+                SetStatus(LauncherMessages.GameFolderNotWritable);
                 return false;
         }
     }

@@ -24,7 +24,7 @@ internal static class Program
                 return UpdateComposition.RunHelper(applyUpdate.Request);
             case InvalidUpdateCommand:
                 // An unparseable update command exits with code 2 and no UI.
-                return 2;
+                return HelperExit.InvalidArguments;
             case NormalStart normalStart:
                 // The token is stored statically because App reads it later, after the desktop
                 // lifetime has started.

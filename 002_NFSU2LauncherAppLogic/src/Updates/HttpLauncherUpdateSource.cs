@@ -53,7 +53,7 @@ public sealed class HttpLauncherUpdateSource : ILauncherUpdateSource, IDisposabl
         {
             buffer.Write(chunk, 0, n);
             // Checked after each 4096-byte chunk, so at most 65536 + 4096 bytes are ever buffered.
-            if (buffer.Length > 65536)
+            if (buffer.Length > LauncherUpdateMetadataParser.MaxMetadataBytes)
                 throw new InvalidDataException("metadata too large");
         }
         return Encoding.UTF8.GetString(buffer.ToArray());

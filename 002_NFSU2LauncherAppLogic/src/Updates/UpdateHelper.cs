@@ -104,7 +104,7 @@ public sealed class UpdateHelper
 
         // The token lets the new launcher write the ACK file that WaitForVerdict polls for.
         var process = _host.Launch(r.Target,
-            new[] { "--update-health-token", r.Token });
+            new[] { UpdateCommandLine.HealthToken, r.Token });
         // A launch that returns no process counts as an exit without ACK, which leads to rollback.
         var verdict = process is null
             ? Verdict.ProcessExited
@@ -198,7 +198,7 @@ public sealed class UpdateHelper
         // From here the child owns the backup and any rollback. This process only launches the new
         // launcher and watches for the ACK.
         var process = _host.Launch(r.Target,
-            new[] { "--update-health-token", r.Token });
+            new[] { UpdateCommandLine.HealthToken, r.Token });
         var verdict = process is null
             ? Verdict.ProcessExited
             : WaitForVerdict(paths, r.Token, process, _options.HealthTimeout);

@@ -176,10 +176,10 @@ public static class LauncherPresenter
         // like "Configuration failed.". Unknown or null status shows nothing.
         return status switch
         {
-            "Administrator access is required to update this game installation."
-                => ("Administrator access is required to update this game installation.", NoticeKind.Warning),
-            "The game folder can't be written to. Check that it exists and isn't read-only."
-                => ("The game folder can't be written to. Check that it exists and isn't read-only.", NoticeKind.Warning),
+            LauncherMessages.AdministratorRequired
+                => (LauncherMessages.AdministratorRequired, NoticeKind.Warning),
+            LauncherMessages.GameFolderNotWritable
+                => (LauncherMessages.GameFolderNotWritable, NoticeKind.Warning),
             "Server offline." or "Online login failed: server unavailable."
                 => ("Server unavailable. Check your connection and try again.", NoticeKind.Warning),
             "Session expired. Sign in again."

@@ -331,13 +331,19 @@ public sealed partial class GraphicsSettingsViewModel : ViewModelBase
 
     // fps key (.ini value): -1 monitor, -2 double — sorted monitor, unlimited, double, then low → high.
     // The label differs for the sentinels so the key stays the store value.
-    private static int FpsSortKey(int v) => v switch { -1 => -2, 0 => -1, -2 => 0, _ => v };
+    private static int FpsSortKey(int v) => v switch
+    {
+        GraphicsMappings.FpsMonitorRefreshRate => -2,
+        GraphicsMappings.FpsUnlimited => -1,
+        GraphicsMappings.FpsDoubleRefreshRate => 0,
+        _ => v,
+    };
 
     private static string FpsLabel(int v) => v switch
     {
-        -1 => "Monitor Refresh Rate",
-        -2 => "Double Refresh Rate",
-        0 => "Unlimited",
+        GraphicsMappings.FpsMonitorRefreshRate => "Monitor Refresh Rate",
+        GraphicsMappings.FpsDoubleRefreshRate => "Double Refresh Rate",
+        GraphicsMappings.FpsUnlimited => "Unlimited",
         _ => $"{v} FPS",
     };
 
@@ -406,7 +412,7 @@ public sealed partial class GraphicsSettingsViewModel : ViewModelBase
         this._adminNeeded = result.Error == GraphicsSaveError.AccessDenied;
         this.ResultMessage = result.Error switch
         {
-            GraphicsSaveError.AccessDenied => "Administrator access is required to update this game installation.",
+            GraphicsSaveError.AccessDenied => LauncherMessages.AdministratorRequired,
             GraphicsSaveError.IniMissing => "Graphics component missing — verify/repair game files first.",
             GraphicsSaveError.IniUnreadable
                 or GraphicsSaveError.IniMalformed => "Graphics component can't be read — verify/repair game files first.",
