@@ -238,8 +238,7 @@ public sealed class LauncherApplication : IDisposable
         string apiUrl;
         try
         {
-            var client = CreateUpdateClient();
-            using (client)
+            using (var client = CreateUpdateClient())
             {
                 UpdateMetadata metadata = await client.GetVersionMetadataAsync(LauncherConfig.VersionJsonEndpoint);
                 SetServerOnline(metadata);

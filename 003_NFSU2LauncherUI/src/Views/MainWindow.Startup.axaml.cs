@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 
 using NFSU2Launcher.UI.ViewModels;
 
@@ -21,7 +20,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        viewModel.FolderPickerRequested += () => OnChangeFolder(null, new RoutedEventArgs());
+        viewModel.FolderPickerRequested += ChangeFolder;
         viewModel.CloseRequested += Close;
 
         await viewModel.StartAsync();
