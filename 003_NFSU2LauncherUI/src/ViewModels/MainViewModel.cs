@@ -26,7 +26,7 @@ namespace NFSU2Launcher.UI.ViewModels
         /// </summary>
         private volatile bool _closed;
 
-        private LauncherPresentation _p;
+        private LauncherPresentation _presentation;
         private OperationKind _lastOperation;
         private string _accountName = string.Empty;
         private bool _rememberMe = true;
@@ -88,15 +88,15 @@ namespace NFSU2Launcher.UI.ViewModels
                 () => _app.State.GameDirectoryValid,
                 () => CloseRequested?.Invoke());
             // A first presentation is built here so the command predicates below never read a null
-            // _p.
-            _p = LauncherPresenter.Present(app.State, CurrentAccountInput());
+            // _presentation.
+            _presentation = LauncherPresenter.Present(app.State, CurrentAccountInput());
 
-            _play = new DelegateCommand(() => { _ = _app.PlayAsync(); }, () => _p.CanPlay);
-            _playOnline = new DelegateCommand(() => Run(PlayOnlineAsync), () => _p.CanPlayOnline);
-            _repair = new DelegateCommand(() => { _ = _app.RepairAsync(); }, () => _p.CanRepair);
-            _check = new DelegateCommand(() => { _ = _app.CheckAsync(); }, () => _p.CanCheck);
-            _signOut = new DelegateCommand(() => _accounts.SignOut(), () => _p.CanSignInOrOut);
-            _signInRemembered = new DelegateCommand(() => Run(SignInRememberedAsync), () => _p.CanSignInOrOut);
+            _play = new DelegateCommand(() => { _ = _app.PlayAsync(); }, () => _presentation.CanPlay);
+            _playOnline = new DelegateCommand(() => Run(PlayOnlineAsync), () => _presentation.CanPlayOnline);
+            _repair = new DelegateCommand(() => { _ = _app.RepairAsync(); }, () => _presentation.CanRepair);
+            _check = new DelegateCommand(() => { _ = _app.CheckAsync(); }, () => _presentation.CanCheck);
+            _signOut = new DelegateCommand(() => _accounts.SignOut(), () => _presentation.CanSignInOrOut);
+            _signInRemembered = new DelegateCommand(() => Run(SignInRememberedAsync), () => _presentation.CanSignInOrOut);
 
             PlayCommand = _play;
             PlayOnlineCommand = _playOnline;
@@ -138,45 +138,45 @@ namespace NFSU2Launcher.UI.ViewModels
         private bool _folderPromptDone;
         private bool _startupDeferred;
 
-        public LauncherPresentation Presentation => _p;
+        public LauncherPresentation Presentation => _presentation;
         public string VersionText { get; } = "v" + LauncherVersion;
         public string LauncherVersionText { get; } = "NFS Underground 2 Launcher " + LauncherVersion;
-        public string HeroText => _p.HeroText;
-        public string HeroSubText => _p.HeroSubText;
-        public bool HasHeroSubText => !string.IsNullOrEmpty(_p.HeroSubText) && !_p.IsBusy;
+        public string HeroText => _presentation.HeroText;
+        public string HeroSubText => _presentation.HeroSubText;
+        public bool HasHeroSubText => !string.IsNullOrEmpty(_presentation.HeroSubText) && !_presentation.IsBusy;
 
-        public bool IsHeroReady => _p.Hero == HeroKind.Ready;
-        public bool IsHeroAttention => _p.Hero == HeroKind.Attention;
-        public bool IsHeroProblem => _p.Hero == HeroKind.Problem;
-        public bool IsHeroBusy => _p.Hero == HeroKind.Busy;
+        public bool IsHeroReady => _presentation.Hero == HeroKind.Ready;
+        public bool IsHeroAttention => _presentation.Hero == HeroKind.Attention;
+        public bool IsHeroProblem => _presentation.Hero == HeroKind.Problem;
+        public bool IsHeroBusy => _presentation.Hero == HeroKind.Busy;
 
-        public ActivityMode Activity => _p.Activity;
-        public bool NeedsGameFolder => _p.NeedsGameFolder;
-        public bool ShowRepair => _p.ShowRepair;
-        public bool ShowCheck => !_p.IsBusy && !_p.NeedsGameFolder && !_p.ShowRepair && !IsHeroReady;
+        public ActivityMode Activity => _presentation.Activity;
+        public bool NeedsGameFolder => _presentation.NeedsGameFolder;
+        public bool ShowRepair => _presentation.ShowRepair;
+        public bool ShowCheck => !_presentation.IsBusy && !_presentation.NeedsGameFolder && !_presentation.ShowRepair && !IsHeroReady;
 
-        public string ServerText => _p.ServerText;
-        public bool IsServerOnline => _p.Server == ServerIndicator.Online;
-        public bool IsServerOffline => _p.Server == ServerIndicator.Offline;
-        public bool IsServerConnecting => _p.Server == ServerIndicator.Connecting;
+        public string ServerText => _presentation.ServerText;
+        public bool IsServerOnline => _presentation.Server == ServerIndicator.Online;
+        public bool IsServerOffline => _presentation.Server == ServerIndicator.Offline;
+        public bool IsServerConnecting => _presentation.Server == ServerIndicator.Connecting;
 
-        public bool IsSignedIn => _p.Account == AccountMode.SignedIn;
-        public bool IsSigningIn => _p.Account == AccountMode.SigningIn;
-        public bool IsRememberedMode => _p.Account == AccountMode.Remembered;
-        public bool IsFormMode => _p.Account == AccountMode.Form;
-        public string SignedInAccount => _p.SignedInAccount ?? string.Empty;
+        public bool IsSignedIn => _presentation.Account == AccountMode.SignedIn;
+        public bool IsSigningIn => _presentation.Account == AccountMode.SigningIn;
+        public bool IsRememberedMode => _presentation.Account == AccountMode.Remembered;
+        public bool IsFormMode => _presentation.Account == AccountMode.Form;
+        public string SignedInAccount => _presentation.SignedInAccount ?? string.Empty;
         public string RememberedAccount => _accounts.RememberedAccount ?? string.Empty;
         public bool CanRemember => _accounts.CanRemember;
         public bool HasRemembered => _accounts.HasRemembered;
 
-        public string? Notice => _p.Notice;
-        public bool HasNotice => !string.IsNullOrEmpty(_p.Notice);
-        public bool IsNoticeWarning => _p.NoticeKind == NoticeKind.Warning;
+        public string? Notice => _presentation.Notice;
+        public bool HasNotice => !string.IsNullOrEmpty(_presentation.Notice);
+        public bool IsNoticeWarning => _presentation.NoticeKind == NoticeKind.Warning;
 
-        public bool ShowOnlineHint => !_p.IsBusy && !IsSignedIn && !_p.NeedsGameFolder;
+        public bool ShowOnlineHint => !_presentation.IsBusy && !IsSignedIn && !_presentation.NeedsGameFolder;
 
         public string GameDirectory => _app.State.GameDirectory;
-        public bool CanChangeGameDirectory => _p.CanChangeGameDirectory;
+        public bool CanChangeGameDirectory => _presentation.CanChangeGameDirectory;
 
         public static string LauncherVersion { get; } = ResolveVersion();
 
@@ -186,7 +186,7 @@ namespace NFSU2Launcher.UI.ViewModels
             return version is null ? string.Empty : $"{version.Major}.{version.Minor}.{version.Build}";
         }
 
-        public bool ShowRestartAsAdmin => _app.State.AdministratorRequired && !_p.IsBusy && _elevation?.CanElevate == true;
+        public bool ShowRestartAsAdmin => _app.State.AdministratorRequired && !_presentation.IsBusy && _elevation?.CanElevate == true;
 
         public int PulseCount
         {
@@ -250,7 +250,7 @@ namespace NFSU2Launcher.UI.ViewModels
         public bool CanApplyUpdate => _updates is not null
             && _updates.CanApply
             && UpdatePhase == LauncherUpdatePhase.Ready
-            && !_p.IsBusy;
+            && !_presentation.IsBusy;
 
         private void OnUpdateChanged(LauncherUpdateState state)
         {
@@ -388,7 +388,7 @@ namespace NFSU2Launcher.UI.ViewModels
         }
 
         public bool HasAccountMessage => !string.IsNullOrEmpty(_accountMessage);
-        public bool CanSubmitSignIn => _p.CanSignInOrOut && !string.IsNullOrWhiteSpace(_accountName);
+        public bool CanSubmitSignIn => _presentation.CanSignInOrOut && !string.IsNullOrWhiteSpace(_accountName);
 
         public bool IsSettingsOpen
         {
@@ -631,7 +631,7 @@ namespace NFSU2Launcher.UI.ViewModels
                 && state.Operation == OperationKind.None
                 && p.Hero == HeroKind.Ready;
             _lastOperation = state.Operation;
-            _p = p;
+            _presentation = p;
             if (finished)
             {
                 PulseCount++;
@@ -657,7 +657,7 @@ namespace NFSU2Launcher.UI.ViewModels
             _signOut.RaiseCanExecuteChanged();
             _signInRemembered.RaiseCanExecuteChanged();
             _restartAsAdmin.RaiseCanExecuteChanged();
-            // The apply command also depends on _p.IsBusy, so it has to be re-evaluated on every
+            // The apply command also depends on _presentation.IsBusy, so it has to be re-evaluated on every
             // presentation refresh, not only on update events.
             _applyUpdate.RaiseCanExecuteChanged();
             Raise(nameof(CanApplyUpdate));
