@@ -8,7 +8,7 @@ port="${1:-5080}"
 profile="${LAUNCHER_PROFILE:-$root/.launcher-profile}"
 
 dotnet build "$root/stubs/UpdateServer/UpdateServer.csproj" -v quiet -nologo
-dotnet build "$root/003_NFSU2LauncherUI/src/NFSU2Launcher.Avalonia.csproj" -v quiet -nologo
+dotnet build "$root/src/NFSU2Launcher.UI/NFSU2Launcher.Avalonia.csproj" -v quiet -nologo
 
 dotnet "$root/stubs/UpdateServer/bin/Debug/net10.0/UpdateServer.dll" "$port" "$root/stubs/UpdateServer/data" &
 server=$!
@@ -30,7 +30,7 @@ settings["UpdateServerBaseUrl"] = url
 json.dump(settings, open(path, "w"), indent=2)
 PY
 
-launcher=("$root/003_NFSU2LauncherUI/src/bin/Debug/net10.0/NFSU2Launcher.Avalonia")
+launcher=("$root/src/NFSU2Launcher.UI/bin/Debug/net10.0/NFSU2Launcher.Avalonia")
 if [ -z "${DISPLAY:-}" ] && [ -z "${WAYLAND_DISPLAY:-}" ]; then
   launcher=(xvfb-run -a "${launcher[@]}")
 fi
