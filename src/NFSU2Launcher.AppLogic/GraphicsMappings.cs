@@ -46,7 +46,8 @@ public static class GraphicsMappings
         mode = (DisplayModeChoice)windowedMode;
         // 3 is excluded. The cast has already happened, so mode holds an undefined value whenever
         // this returns false.
-        return windowedMode is >= 0 and <= 2 or 4;
+        return mode is DisplayModeChoice.Fullscreen or DisplayModeChoice.Borderless
+            or DisplayModeChoice.Windowed or DisplayModeChoice.BorderlessFullscreen;
     }
 
     /// <summary>
